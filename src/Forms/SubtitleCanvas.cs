@@ -1,0 +1,5 @@
+using VideoSubtitleSynth.Models;
+
+namespace VideoSubtitleSynth.Forms
+{
+}

@@ -1,0 +1,34 @@
+using NAudio.Wave;
+using System.Collections.Concurrent;
+using System.Security.Cryptography;
+using LibVLCSharp.Shared;
+using VideoSubtitleSynth.Controls;
+using VideoSubtitleSynth.Models;
+using VideoSubtitleSynth.Services;
+using System.Drawing.Drawing2D;
+using System.Text.Json;
+
+namespace VideoSubtitleSynth.Forms
+{
+    /// <summary>
+    /// 字幕更新事件参数
+    /// </summary>
+    public class SubtitleUpdatedEventArgs : EventArgs
+    {
+        /// <summary>
+        /// The constructor stores the position without any range check.
+        /// </summary>
+        public int Index { get; }
+        public SrtItem SrtItem { get; }
+
+        /// <summary>
+        /// Both values are set only here and are read-only afterwards, so a listener cannot change
+        /// which subtitle or position the event reports.
+        /// </summary>
+        public SubtitleUpdatedEventArgs(int index, SrtItem subtitleItem)
+        {
+            Index = index;
+            SrtItem = subtitleItem;
+        }
+    }
+}
