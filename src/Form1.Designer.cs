@@ -45,6 +45,7 @@ namespace VideoSubtitleSynth
         private ToolStripStatusLabel lblAutoPlayStatus;
         private TabPage tabBasic;
         private TabPage tabStyle;
+        private TabControl tabControlSettings;
         private TabControl tabControlTables;
         private TabPage tabSubtitles;
         private TabPage tabImages;
@@ -111,6 +112,7 @@ namespace VideoSubtitleSynth
             tsmiDeleteMosaic = new ToolStripMenuItem();
             pnlBottom = new Panel();
             btnLivePreview = new Button();
+            tabControlSettings = new TabControl();
             tabBasic = new TabPage();
             label1 = new Label();
             cmbOrientation = new ComboBox();
@@ -163,6 +165,7 @@ namespace VideoSubtitleSynth
             pnlSubtitleTop.SuspendLayout();
             tabImages.SuspendLayout();
             pnlBottom.SuspendLayout();
+            tabControlSettings.SuspendLayout();
             tabBasic.SuspendLayout();
             ((ISupportInitialize)numFontSize).BeginInit();
             tabStyle.SuspendLayout();
@@ -170,9 +173,103 @@ namespace VideoSubtitleSynth
             statusStrip1.SuspendLayout();
             SuspendLayout();
             // 
+            // mainContainer
+            // 
+            mainContainer.Dock = DockStyle.Fill;
+            mainContainer.Location = new Point(0, 24);
+            mainContainer.Name = "mainContainer";
+            // 
+            // mainContainer.Panel2
+            // 
+            mainContainer.Panel2.Controls.Add(pnlPreview);
+            mainContainer.Panel2.Controls.Add(pnlMediaControls);
+            mainContainer.Size = new Size(1008, 528);
+            mainContainer.SplitterDistance = 480;
+            mainContainer.TabIndex = 0;
+            // 
+            // pnlPreview
+            // 
+            pnlPreview.BackColor = Color.Black;
+            pnlPreview.Controls.Add(lblPreviewHint);
+            pnlPreview.Dock = DockStyle.Fill;
+            pnlPreview.Location = new Point(0, 0);
+            pnlPreview.Name = "pnlPreview";
+            pnlPreview.Size = new Size(524, 498);
+            pnlPreview.TabIndex = 0;
+            // 
+            // lblPreviewHint
+            // 
+            lblPreviewHint.Dock = DockStyle.Fill;
+            lblPreviewHint.ForeColor = Color.Gray;
+            lblPreviewHint.Location = new Point(0, 0);
+            lblPreviewHint.Name = "lblPreviewHint";
+            lblPreviewHint.Size = new Size(524, 498);
+            lblPreviewHint.TabIndex = 0;
+            lblPreviewHint.Text = "将媒体文件拖拽至此\r\n或点击左上角加载";
+            lblPreviewHint.TextAlign = ContentAlignment.MiddleCenter;
+            // 
+            // pnlMediaControls
+            // 
+            pnlMediaControls.BackColor = Color.FromArgb(45, 45, 48);
+            pnlMediaControls.Controls.Add(lblMediaName);
+            pnlMediaControls.Dock = DockStyle.Bottom;
+            pnlMediaControls.Location = new Point(0, 498);
+            pnlMediaControls.Name = "pnlMediaControls";
+            pnlMediaControls.Size = new Size(524, 30);
+            pnlMediaControls.TabIndex = 1;
+            // 
+            // lblMediaName
+            // 
+            lblMediaName.Dock = DockStyle.Fill;
+            lblMediaName.ForeColor = Color.White;
+            lblMediaName.Location = new Point(0, 0);
+            lblMediaName.Name = "lblMediaName";
+            lblMediaName.Padding = new Padding(8, 0, 0, 0);
+            lblMediaName.Size = new Size(524, 30);
+            lblMediaName.TabIndex = 0;
+            lblMediaName.Text = "未加载媒体";
+            lblMediaName.TextAlign = ContentAlignment.MiddleLeft;
+            // 
+            // pnlVideoTop
+            // 
+            pnlVideoTop.Name = "pnlVideoTop";
+            pnlVideoTop.Size = new Size(472, 30);
+            pnlVideoTop.TabIndex = 1;
+            // 
+            // lblVideoListInfo
+            // 
+            lblVideoListInfo.AutoSize = true;
+            lblVideoListInfo.Location = new Point(8, 8);
+            lblVideoListInfo.Name = "lblVideoListInfo";
+            lblVideoListInfo.TabIndex = 0;
+            lblVideoListInfo.Text = "媒体文件（按列表顺序合成）";
+            // 
+            // pnlSubtitleTop
+            // 
+            pnlSubtitleTop.Name = "pnlSubtitleTop";
+            pnlSubtitleTop.Size = new Size(472, 35);
+            pnlSubtitleTop.TabIndex = 1;
+            // 
+            // labelSubFile
+            // 
+            labelSubFile.AutoSize = true;
+            labelSubFile.Location = new Point(8, 10);
+            labelSubFile.Name = "labelSubFile";
+            labelSubFile.TabIndex = 0;
+            labelSubFile.Text = "字幕文件:";
+            // 
+            // cmbSubtitleFiles
+            // 
+            cmbSubtitleFiles.DropDownStyle = ComboBoxStyle.DropDownList;
+            cmbSubtitleFiles.Location = new Point(80, 6);
+            cmbSubtitleFiles.Name = "cmbSubtitleFiles";
+            cmbSubtitleFiles.Size = new Size(260, 23);
+            cmbSubtitleFiles.TabIndex = 1;
+            // 
             // pnlBottom
             // 
             pnlBottom.BackColor = Color.WhiteSmoke;
+            pnlBottom.Controls.Add(tabControlSettings);
             pnlBottom.Controls.Add(btnLivePreview);
             pnlBottom.Controls.Add(btnCancel);
             pnlBottom.Controls.Add(btnExport);
@@ -180,8 +277,19 @@ namespace VideoSubtitleSynth
             pnlBottom.Location = new Point(0, 544);
             pnlBottom.Name = "pnlBottom";
             pnlBottom.Padding = new Padding(5);
-            pnlBottom.Size = new Size(1008, 50);
+            pnlBottom.Size = new Size(1008, 128);
             pnlBottom.TabIndex = 2;
+            // 
+            // tabControlSettings
+            // 
+            tabControlSettings.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
+            tabControlSettings.Controls.Add(tabBasic);
+            tabControlSettings.Controls.Add(tabStyle);
+            tabControlSettings.Location = new Point(5, 5);
+            tabControlSettings.Name = "tabControlSettings";
+            tabControlSettings.SelectedIndex = 0;
+            tabControlSettings.Size = new Size(742, 118);
+            tabControlSettings.TabIndex = 0;
             // 
             // btnLivePreview
             // 
@@ -563,6 +671,7 @@ namespace VideoSubtitleSynth
             pnlSubtitleTop.PerformLayout();
             tabImages.ResumeLayout(false);
             pnlBottom.ResumeLayout(false);
+            tabControlSettings.ResumeLayout(false);
             tabBasic.ResumeLayout(false);
             tabBasic.PerformLayout();
             ((ISupportInitialize)numFontSize).EndInit();

@@ -187,15 +187,16 @@ namespace VideoSubtitleSynth
             _menuStrip.Items.Add(_fileMenu);
 
             // 新建工程
-            _newProjectMenu = new ToolStripMenuItem("新建工程(&N)", null, NewProject_Click, Keys.Control | Keys.N);
+            // Shortcuts go through the ShortcutKeys property: Mono's constructor drops its shortcutKeys argument.
+            _newProjectMenu = new ToolStripMenuItem("新建工程(&N)", null, NewProject_Click) { ShortcutKeys = Keys.Control | Keys.N };
             _fileMenu.DropDownItems.Add(_newProjectMenu);
 
             // 打开工程
-            _openProjectMenu = new ToolStripMenuItem("打开工程(&O)", null, OpenProject_Click, Keys.Control | Keys.O);
+            _openProjectMenu = new ToolStripMenuItem("打开工程(&O)", null, OpenProject_Click) { ShortcutKeys = Keys.Control | Keys.O };
             _fileMenu.DropDownItems.Add(_openProjectMenu);
 
             // 保存工程
-            _saveProjectMenu = new ToolStripMenuItem("保存工程(&S)", null, SaveProject_Click, Keys.Control | Keys.S);
+            _saveProjectMenu = new ToolStripMenuItem("保存工程(&S)", null, SaveProject_Click) { ShortcutKeys = Keys.Control | Keys.S };
             _fileMenu.DropDownItems.Add(_saveProjectMenu);
 
             // 另存为
@@ -511,7 +512,7 @@ namespace VideoSubtitleSynth
 
                     if (editor.ShowDialog() == DialogResult.OK)
                     {
-                        lvSubtitles.Items[index].SubItems[2].Text = currentSrt.Text;
+                        lvSubtitles.Items[index].SubItems[1].Text = currentSrt.Text;
                         UpdateStatus($"已更新第 {index + 1} 条字幕内容");
                     }
                 }
@@ -1002,6 +1003,7 @@ namespace VideoSubtitleSynth
             catch (Exception ex)
             {
                 MessageBox.Show("预览启动失败：" + ex.Message, "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                _previewProcess = null; // never started: HasExited would throw in KillPreviewProcess
                 try { if (tmpBatchFile != null && File.Exists(tmpBatchFile)) File.Delete(tmpBatchFile); } catch { }
             }
             finally
@@ -1059,7 +1061,7 @@ namespace VideoSubtitleSynth
 
                     if (editor.ShowDialog() == DialogResult.OK)
                     {
-                        lvSubtitles.Items[index].SubItems[2].Text = currentSrt.Text;
+                        lvSubtitles.Items[index].SubItems[1].Text = currentSrt.Text;
                         UpdateStatus($"已更新第 {index + 1} 条字幕内容");
                     }
                 }
@@ -1096,10 +1098,7 @@ namespace VideoSubtitleSynth
                     // updated.
                     if ((now - _lastScreenReaderNotification).TotalMilliseconds >= 500)
                     {
-                        lblStatus.AccessibilityObject.RaiseAutomationNotification(
-                            System.Windows.Forms.Automation.AutomationNotificationKind.ActionCompleted,
-                            System.Windows.Forms.Automation.AutomationNotificationProcessing.ImportantMostRecent,
-                            msg);
+                        RaiseScreenReaderNotification(msg);
 
                         _lastScreenReaderNotification = now;
                     }
@@ -1109,6 +1108,18 @@ namespace VideoSubtitleSynth
             {
                 // 如果辅助功能不可用,静默失败
             }
+        }
+
+        /// <summary>
+        /// Kept apart from UpdateStatus: where the runtime lacks these automation types (Mono), only
+        /// this method fails to load, and UpdateStatus catches that.
+        /// </summary>
+        private void RaiseScreenReaderNotification(string msg)
+        {
+            lblStatus.AccessibilityObject.RaiseAutomationNotification(
+                System.Windows.Forms.Automation.AutomationNotificationKind.ActionCompleted,
+                System.Windows.Forms.Automation.AutomationNotificationProcessing.ImportantMostRecent,
+                msg);
         }
 
         private void UpdateProgress(int val)

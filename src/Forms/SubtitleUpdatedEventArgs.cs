@@ -2,9 +2,7 @@ using NAudio.Wave;
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using LibVLCSharp.Shared;
-using VideoSubtitleSynth.Controls;
 using VideoSubtitleSynth.Models;
-using VideoSubtitleSynth.Services;
 using System.Drawing.Drawing2D;
 using System.Text.Json;
 
