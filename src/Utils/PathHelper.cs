@@ -39,11 +39,13 @@ namespace VideoSubtitleSynth.Utils
         /// <summary>
         /// Escapes a path for a single-quoted filter option such as textfile='…'. ffmpeg unquotes
         /// the filter graph first and the option string second, so ':' and a quote need a
-        /// backslash that survives the first pass. Example: C:\a\it's.txt gives C\:/a/it'\\\''s.txt.
+        /// backslash that survives the first pass; no backslash is doubled, because Mono splits
+        /// process arguments like a shell and would halve it. Example: C:\a\it's.txt gives
+        /// C\:/a/it\'\''s.txt.
         /// </summary>
         public static string EscapeFilterPath(string path)
         {
-            return path.Replace("\\", "/").Replace(":", "\\:").Replace("'", @"'\\\''");
+            return path.Replace("\\", "/").Replace(":", "\\:").Replace("'", @"\'\''");
         }
 
         /// <summary>

@@ -28,6 +28,35 @@ namespace VideoSubtitleSynth.Tests
         }
 
         [Fact]
+        public void ProjectIsSavedWithCtrlSClearedWithCtrlNAndOpenedWithCtrlO()
+        {
+            string vsp = Path.Combine(Media.NewDir("keys"), "keys.vsp");
+            Ui.WithMainWindow(async form =>
+            {
+                Ui.Call(form, "LoadMedia", Media.Clip1);
+                await Ui.LoadSrt(form, Media.Srt);
+                var videos = Ui.Get<List<VideoItem>>(form, "_videoList");
+
+                Ui.FileDialog("保存工程文件", vsp);
+                Ui.Answer("保存选项", DialogResult.No);
+                Assert.True(Ui.Key(form, Keys.Control | Keys.S));
+                await Ui.Until(() => File.Exists(vsp) && form.Text.EndsWith("keys.vsp"));
+                await Task.Delay(500);
+
+                Ui.Answer("提示", DialogResult.No);
+                Assert.True(Ui.Key(form, Keys.Control | Keys.N));
+                Assert.Empty(videos);
+                await Task.Delay(500);
+
+                Ui.FileDialog("打开工程文件", vsp, "Open");
+                Ui.Answer("提示", DialogResult.No);
+                Assert.True(Ui.Key(form, Keys.Control | Keys.O));
+                await Ui.Until(() => Ui.Get<List<VideoItem>>(form, "_videoList").Count == 1);
+                Assert.Equal(2, Ui.Get<List<SrtItem>>(form, "subtitles").Count);
+            });
+        }
+
+        [Fact]
         public void OpenedProjectsAreListedAndExitAsksFirst()
         {
             string vsp = Path.Combine(Media.NewDir("recent"), "recent.vsp");

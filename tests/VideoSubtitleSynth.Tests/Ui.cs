@@ -62,9 +62,11 @@ namespace VideoSubtitleSynth.Tests
                 {
                     try { await body(form); done.TrySetResult(true); }
                     catch (Exception ex) { done.TrySetException(ex); }
-                    // A range still playing is stopped first: its loop would reach the disposed
-                    // player, which ends this test process (the program itself exits on closing).
+                    // A playing range and a pending cue selection are stopped first: they would
+                    // reach the disposed player, which ends this test process (the program itself
+                    // ends its message loop with the window).
                     Get<CancellationTokenSource?>(form, "_previewCts")?.Cancel();
+                    Get<System.Windows.Forms.Timer>(form, "_selectionDebounceTimer").Stop();
                     await Task.Delay(300);
                     form.Close();
                 };
@@ -77,7 +79,7 @@ namespace VideoSubtitleSynth.Tests
         /// Once a window with this title is open (a dialog or message box, shown modally later),
         /// runs act on it. A message box is answered by setting its DialogResult.
         /// </summary>
-        public static void WhenOpen(string title, Action<Form> act)
+        public static System.Windows.Forms.Timer WhenOpen(string title, Action<Form> act)
         {
             var timer = new System.Windows.Forms.Timer { Interval = 50 };
             timer.Tick += (s, e) =>
@@ -88,6 +90,7 @@ namespace VideoSubtitleSynth.Tests
                 act(form);
             };
             timer.Start();
+            return timer;
         }
 
         public static void Answer(string title, DialogResult result) => WhenOpen(title, f => f.DialogResult = result);
@@ -109,11 +112,11 @@ namespace VideoSubtitleSynth.Tests
             try { return Find<T>(parent, name); } catch (InvalidOperationException) { return null; }
         }
 
-        /// <summary>Answers Mono's save dialog with this path.</summary>
-        public static void SaveAs(string path) => WhenOpen("Save As", d =>
+        /// <summary>Answers Mono's file dialog with this title by typing the path and pressing its button.</summary>
+        public static void FileDialog(string title, string path, string button = "Save") => WhenOpen(title, d =>
         {
             All(d).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
-            Find<Button>(d, "Save").PerformClick();
+            Find<Button>(d, button).PerformClick();
         });
 
         private static IEnumerable<Control> All(Control parent) =>
@@ -159,7 +162,7 @@ namespace VideoSubtitleSynth.Tests
         /// <summary>Presses a key through the window's own ProcessCmdKey, as the keyboard does.</summary>
         public static bool Key(Form1 form, Keys keys)
         {
-            var msg = new Message();
+            var msg = Message.Create(form.Handle, 0x0100 /* WM_KEYDOWN */, (IntPtr)(int)(keys & Keys.KeyCode), IntPtr.Zero);
             var m = typeof(Form1).GetMethod("ProcessCmdKey", BindingFlags.Instance | BindingFlags.NonPublic)!;
             var args = new object[] { msg, keys };
             return (bool)m.Invoke(form, args)!;
