@@ -46,10 +46,9 @@ namespace VideoSubtitleSynth.Forms
         }
 
         /// <summary>
-        /// Called after the rows. OK closes with DialogResult.OK only when accept returns true, so
-        /// a dialog can refuse its values and stay open; Cancel closes with nothing written.
+        /// A fixed dialog of this size, centred on its parent.
         /// </summary>
-        public static void Setup(Form form, string title, int width, int height, Func<bool> accept)
+        public static void Frame(Form form, string title, int width, int height)
         {
             form.Text = title;
             form.ClientSize = new Size(width, height);
@@ -58,6 +57,15 @@ namespace VideoSubtitleSynth.Forms
             form.MinimizeBox = false;
             form.StartPosition = FormStartPosition.CenterParent;
             form.ShowInTaskbar = false;
+        }
+
+        /// <summary>
+        /// Called after the rows. OK closes with DialogResult.OK only when accept returns true, so
+        /// a dialog can refuse its values and stay open; Cancel closes with nothing written.
+        /// </summary>
+        public static void Setup(Form form, string title, int width, int height, Func<bool> accept)
+        {
+            Frame(form, title, width, height);
 
             var ok = new Button { Text = "确定", Location = new Point(width - 190, height - 42), Size = new Size(85, 30) };
             ok.Click += (s, e) => { if (accept()) form.DialogResult = DialogResult.OK; };

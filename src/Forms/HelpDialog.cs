@@ -28,14 +28,7 @@ namespace VideoSubtitleSynth.Forms
 
         public HelpDialog()
         {
-            Text = "帮助 - 快捷键";
-            ClientSize = new Size(460, 480);
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = false;
-            MinimizeBox = false;
-            StartPosition = FormStartPosition.CenterParent;
-            ShowInTaskbar = false;
-
+            DialogLayout.Frame(this, "帮助 - 快捷键", 460, 480);
             Controls.Add(new TextBox { Text = Shortcuts, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Location = new Point(15, 15), Size = new Size(430, 410), AccessibleName = "快捷键列表" });
             var btnClose = new Button { Text = "关闭", DialogResult = DialogResult.OK, Location = new Point(360, 438), Size = new Size(85, 30) };
             Controls.Add(btnClose);
