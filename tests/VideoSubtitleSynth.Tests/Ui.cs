@@ -96,21 +96,9 @@ namespace VideoSubtitleSynth.Tests
         public static void Answer(string title, DialogResult result) => WhenOpen(title, f => f.DialogResult = result);
 
         /// <summary>The input that carries this AccessibleName, or the button with this text.</summary>
-        public static T Find<T>(Control parent, string name) where T : Control
-        {
-            foreach (Control c in parent.Controls)
-            {
-                if (c is T t && (c.AccessibleName == name || (c is Button && c.Text == name))) return t;
-                var inner = FindOrNull<T>(c, name);
-                if (inner != null) return inner;
-            }
-            throw new InvalidOperationException($"no {typeof(T).Name} named {name} in {parent.Text}");
-        }
-
-        private static T? FindOrNull<T>(Control parent, string name) where T : Control
-        {
-            try { return Find<T>(parent, name); } catch (InvalidOperationException) { return null; }
-        }
+        public static T Find<T>(Control parent, string name) where T : Control =>
+            All(parent).OfType<T>().FirstOrDefault(c => c.AccessibleName == name || (c is Button && c.Text == name))
+            ?? throw new InvalidOperationException($"no {typeof(T).Name} named {name} in {parent.Text}");
 
         /// <summary>Answers Mono's file dialog with this title by typing the path and pressing its button.</summary>
         public static void FileDialog(string title, string path, string button = "Save") => WhenOpen(title, d =>
@@ -148,9 +136,6 @@ namespace VideoSubtitleSynth.Tests
             var f = target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic)!;
             return (T)f.GetValue(target)!;
         }
-
-        public static void Set(object target, string field, object? value) =>
-            target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(target, value);
 
         /// <summary>Adds an SRT file the way the import menu does and waits for it to be parsed.</summary>
         public static async Task LoadSrt(Form1 form, string path)
