@@ -1441,7 +1441,7 @@ namespace VideoSubtitleSynth
 
             try
             {
-                var media = new Media(_libVLC!, new Uri(item.FilePath));
+                using var media = new Media(_libVLC!, new Uri(item.FilePath));
                 media.Parse(MediaParseOptions.ParseLocal);
                 _mediaPlayer.Media = media;
 

@@ -960,7 +960,7 @@ namespace VideoSubtitleSynth
 
                         if (_advancedSettings.EnableIntroTransition)
                         {
-                            transitions.Add($"fade=t=in:st=0:d={_advancedSettings.TransitionDuration}");
+                            transitions.Add(FormattableString.Invariant($"fade=t=in:st=0:d={_advancedSettings.TransitionDuration}"));
                         }
 
                         if (transitions.Count > 0)
@@ -1182,7 +1182,9 @@ namespace VideoSubtitleSynth
             }
 
             // 杀死所有子进程
-            foreach (var proc in _childProcesses.ToList())
+            List<Process> running;
+            lock (_childProcesses) running = _childProcesses.ToList();
+            foreach (var proc in running)
             {
                 try { if (!proc.HasExited) proc.Kill(); } catch { }
             }
@@ -1469,9 +1471,8 @@ namespace VideoSubtitleSynth
 
             bool hasCover = _coverSettings != null && _coverSettings.IsValid;
             // With a cover, the main video goes to a temporary file and is joined with the cover
-            // afterwards. The ".mp4" suffix gives a new path, so ffmpeg picks the MP4 muxer; the
-            // empty file created by GetTempFileName is left under its own name.
-            string mainVideoOutput = hasCover ? Path.GetTempFileName() + ".mp4" : output;
+            // afterwards. The ".mp4" suffix lets ffmpeg pick the MP4 muxer.
+            string mainVideoOutput = hasCover ? Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid()}.mp4") : output;
 
             string videoCodecArgs;
             string preProcessCodecArgs;
@@ -1628,7 +1629,7 @@ namespace VideoSubtitleSynth
                         {
                             token.ThrowIfCancellationRequested();
                             VideoItem video = _videoList[i];
-                            string processedVideoPath = Path.GetTempFileName() + ".mp4";
+                            string processedVideoPath = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid()}.mp4");
 
                             string baseFilter = "fps=30";
                             // Xfade needs every input to have the same frame size. So when xfade
@@ -1659,7 +1660,7 @@ namespace VideoSubtitleSynth
                                 }
                                 if (fadeIn)
                                 {
-                                    fades.Add($"fade=t=in:st=0:d={_advancedSettings.TransitionDuration}");
+                                    fades.Add(FormattableString.Invariant($"fade=t=in:st=0:d={_advancedSettings.TransitionDuration}"));
                                 }
                                 if (fadeOut)
                                 {
@@ -1667,7 +1668,7 @@ namespace VideoSubtitleSynth
                                     // example, a 12 s clip with a 1.5 s transition fades from
                                     // 10.500. It is clamped to 0 for clips shorter than the fade.
                                     double fadeStart = Math.Max(0, video.Duration.TotalSeconds - _advancedSettings.TransitionDuration);
-                                    fades.Add($"fade=t=out:st={fadeStart:F3}:d={_advancedSettings.TransitionDuration}");
+                                    fades.Add(FormattableString.Invariant($"fade=t=out:st={fadeStart:F3}:d={_advancedSettings.TransitionDuration}"));
                                 }
                                 if (fades.Count > 0) videoFilter += "," + string.Join(",", fades);
                             }
@@ -1677,12 +1678,12 @@ namespace VideoSubtitleSynth
                             {
                                 if (i == 0 && _advancedSettings.EnableIntroTransition)
                                 {
-                                    videoFilter += $",fade=t=in:st=0:d={_advancedSettings.TransitionDuration}";
+                                    videoFilter += FormattableString.Invariant($",fade=t=in:st=0:d={_advancedSettings.TransitionDuration}");
                                 }
                                 if (i == _videoList.Count - 1 && _advancedSettings.EnableOutroTransition)
                                 {
                                     double fadeStart = Math.Max(0, video.Duration.TotalSeconds - _advancedSettings.TransitionDuration);
-                                    videoFilter += $",fade=t=out:st={fadeStart:F3}:d={_advancedSettings.TransitionDuration}";
+                                    videoFilter += FormattableString.Invariant($",fade=t=out:st={fadeStart:F3}:d={_advancedSettings.TransitionDuration}");
                                 }
                             }
 
@@ -1767,8 +1768,8 @@ namespace VideoSubtitleSynth
                                     string videoOut = $"[v{j}]";
                                     string audioOut = $"[a{j}]";
 
-                                    filterBuilder.Append($"{lastVideo}{videoIn}xfade=transition={transitionName}:duration={transitionDuration}:offset={offset:F3}{videoOut};");
-                                    filterBuilder.Append($"{lastAudio}{audioIn}acrossfade=d={transitionDuration}{audioOut};");
+                                    filterBuilder.Append(FormattableString.Invariant($"{lastVideo}{videoIn}xfade=transition={transitionName}:duration={transitionDuration}:offset={offset:F3}{videoOut};"));
+                                    filterBuilder.Append(FormattableString.Invariant($"{lastAudio}{audioIn}acrossfade=d={transitionDuration}{audioOut};"));
 
                                     lastVideo = videoOut;
                                     lastAudio = audioOut;
@@ -1821,7 +1822,7 @@ namespace VideoSubtitleSynth
                 if (hasCover)
                 {
                     UpdateStatus("正在生成封面...");
-                    string coverVideoPath = Path.GetTempFileName() + ".mp4";
+                    string coverVideoPath = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid()}.mp4");
                     string? coverTextPath = null;
                     try
                     {
@@ -1888,7 +1889,7 @@ namespace VideoSubtitleSynth
                         string coverFilter = string.Join(",", coverFilters);
 
                         // 先生成无声封面视频
-                        string tempCoverNoAudio = Path.GetTempFileName() + ".mp4";
+                        string tempCoverNoAudio = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid()}.mp4");
                         // The cover is first encoded without audio from a looped still image,
                         // limited by -t on the input.
                         string coverArgs1 = $"-y -loop 1 -t {coverDurationText} -i \"{safeCoverImage}\" -vf \"{coverFilter}\" {videoCodecArgs} -an \"{tempCoverNoAudio}\"";
@@ -1964,7 +1965,7 @@ namespace VideoSubtitleSynth
 
                 // Running ffmpeg processes are tracked so the form's closing handler can kill
                 // them.
-                _childProcesses.Add(proc);
+                lock (_childProcesses) _childProcesses.Add(proc);
 
                 double totalSec = 0;
                 foreach (var v in _videoList) totalSec += v.Duration.TotalSeconds;
@@ -2006,7 +2007,7 @@ namespace VideoSubtitleSynth
                 }
                 finally
                 {
-                    _childProcesses.Remove(proc);
+                    lock (_childProcesses) _childProcesses.Remove(proc);
                 }
 
                 // The exit code is only valid after WaitForExit. Any non-zero code is turned into

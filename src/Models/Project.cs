@@ -76,17 +76,17 @@ namespace VideoSubtitleSynth.Models
                 WriteIndented = true,
                 IncludeFields = true  // 必须序列化字段
             };
-            // The JSON is written before the copy step, so the file holds the paths as they were
-            // at this point. The video, image and cover paths only become relative in memory
-            // afterwards.
-            string json = JsonSerializer.Serialize(this, options);
-            File.WriteAllText(finalFilePath, json, Encoding.UTF8);
-
             // 如果需要包含源文件，则复制文件到Sources目录
             if (includeSourceFiles)
             {
                 CopySourceFiles(finalFilePath);
             }
+
+            // The JSON is written after the copy step, so the file holds the video, image and
+            // cover paths relative to the project folder. In memory they are full paths again.
+            string json = JsonSerializer.Serialize(this, options);
+            File.WriteAllText(finalFilePath, json, Encoding.UTF8);
+            if (includeSourceFiles) RestoreFilePaths(finalFilePath);
         }
 
         // 带进度的异步保存方法
@@ -120,15 +120,16 @@ namespace VideoSubtitleSynth.Models
                 WriteIndented = true,
                 IncludeFields = true  // 必须序列化字段
             };
-            string json = JsonSerializer.Serialize(this, options);
-            // The write is finished before copying starts, as in Save.
-            await File.WriteAllTextAsync(finalFilePath, json, Encoding.UTF8);
-
             // 如果需要包含源文件，则异步复制文件到Sources目录
             if (includeSourceFiles)
             {
                 await CopySourceFilesAsync(finalFilePath, progress);
             }
+
+            string json = JsonSerializer.Serialize(this, options);
+            // The write starts once copying is finished, as in Save.
+            await File.WriteAllTextAsync(finalFilePath, json, Encoding.UTF8);
+            if (includeSourceFiles) RestoreFilePaths(finalFilePath);
         }
 
         /// <summary>
@@ -237,9 +238,8 @@ namespace VideoSubtitleSynth.Models
                 if (File.Exists(video.FilePath))
                 {
                     string fileName = Path.GetFileName(video.FilePath);
-                    // The destination is chosen by file name only. Two sources named alike in
-                    // different folders share one copy, which belongs to whichever was copied
-                    // first.
+                    // The destination is chosen by file name. A second source with the same name
+                    // from another folder gets a numbered name in the copy loop.
                     string destFilePath = Path.Combine(sourcesDir, fileName);
 
                     // 添加到复制列表，并创建路径更新委托
@@ -289,12 +289,16 @@ namespace VideoSubtitleSynth.Models
 
             // 逐个复制文件并更新路径
             Dictionary<string, string> newFilePathMap = new Dictionary<string, string>();
+            Dictionary<string, string> sourceByDest = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
             // Progress runs from 0 to 100 across the list. Example: with 4 files, the second file
             // reports 25 and then 50. An empty list reports nothing and leaves FilePathMap empty.
             for (int i = 0; i < filesToCopy.Count; i++)
             {
                 var (sourcePath, destPath, updatePath) = filesToCopy[i];
+                for (int n = 1; sourceByDest.TryGetValue(destPath, out string? owner) && owner != sourcePath; n++)
+                    destPath = Path.Combine(sourcesDir, $"{Path.GetFileNameWithoutExtension(sourcePath)}_{n}{Path.GetExtension(sourcePath)}");
+                sourceByDest[destPath] = sourcePath;
 
                 // 获取文件名用于进度报告
                 string fileName = Path.GetFileName(sourcePath);

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.Windows.Forms;
 using VideoSubtitleSynth.Models;
 using Xunit;
@@ -31,20 +32,32 @@ namespace VideoSubtitleSynth.Tests
         [Fact]
         public void VideoModeJoinsTheClipsWithSubtitlesAndWithATransition()
         {
+            // On a system whose decimal separator is a comma, as in German.
+            var culture = CultureInfo.CurrentCulture;
             Ui.WithMainWindow(async form =>
             {
-                Ui.Call(form, "LoadMedia", Media.Clip1);
-                Ui.Call(form, "LoadMedia", Media.Clip2);
-                await Ui.LoadSrt(form, Media.Srt);
+                try
+                {
+                    Ui.Call(form, "LoadMedia", Media.Clip1);
+                    Ui.Call(form, "LoadMedia", Media.Clip2);
+                    await Ui.LoadSrt(form, Media.Srt);
 
-                string joined = await Export(form, "joined.mp4");
-                Assert.InRange(Media.Duration(joined), 6.9, 7.2);
-                Assert.Contains("audio", Streams(joined));
+                    string joined = await Export(form, "joined.mp4");
+                    Assert.InRange(Media.Duration(joined), 6.9, 7.2);
+                    Assert.Contains("audio", Streams(joined));
 
-                Ui.Get<AdvancedSettings>(form, "_advancedSettings").TransitionType = TransitionType.Dissolve;
-                string crossed = await Export(form, "crossed.mp4");
-                Assert.InRange(Media.Duration(crossed), 5.9, 6.2);
-            });
+                    var advanced = Ui.Get<AdvancedSettings>(form, "_advancedSettings");
+                    advanced.TransitionType = TransitionType.Dissolve;
+                    advanced.EnableOutroTransition = true;
+                    string crossed = await Export(form, "crossed.mp4");
+                    Assert.InRange(Media.Duration(crossed), 5.9, 6.2);
+                }
+                finally
+                {
+                    CultureInfo.DefaultThreadCurrentCulture = null;
+                    Thread.CurrentThread.CurrentCulture = culture;
+                }
+            }, beforeStart: () => CultureInfo.DefaultThreadCurrentCulture = Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE"));
         }
 
         [Fact]

@@ -41,6 +41,10 @@ namespace VideoSubtitleSynth.Tests
             string folder = Media.NewDir("project");
             var reports = new List<CopyProgressReport>();
             Project project = NewProject(folder);
+            // A second clip with the same file name, from another folder.
+            string sameName = Path.Combine(Media.NewDir("other"), "clip1.mp4");
+            File.Copy(Media.Clip2, sameName);
+            project.VideoList.Add(new VideoItem { FilePath = sameName, Duration = TimeSpan.FromSeconds(3) });
             await project.SaveAsync(Path.Combine(folder, "copied.vsp"), true, new SyncProgress(reports));
 
             string projectDir = Path.Combine(folder, "copied");
@@ -50,14 +54,21 @@ namespace VideoSubtitleSynth.Tests
             Assert.Equal(100, reports.Last().Progress);
             // The map leads from each source to its copy, relative to the project folder.
             Assert.Equal(Path.Combine(sources, "clip1.mp4"), Path.Combine(projectDir, project.FilePathMap[Media.Clip1]));
+            // The project goes on with the copies, as full paths.
+            Assert.Equal(Path.Combine(sources, "clip1.mp4"), project.VideoList[0].FilePath);
+            Assert.Equal(File.ReadAllBytes(Media.Clip2), File.ReadAllBytes(project.VideoList[1].FilePath));
 
-            // Ctrl+S after 另存为 saves again at the project's new place; opening it finds the copies.
+            // The saved file opens with the copies; so does the next Ctrl+S at the project's new place.
             string vsp = Path.Combine(projectDir, "copied.vsp");
-            project.Save(vsp);
-            Project loaded = Project.Load(vsp);
-            Assert.Equal(Path.Combine(sources, "clip1.mp4"), loaded.VideoList.Single().FilePath);
-            Assert.Equal(Path.Combine(sources, "red.png"), loaded.Images.Single().FilePath);
-            Assert.Equal(Path.Combine(sources, "blue.png"), loaded.CoverSettings.ImagePath);
+            foreach (bool saveAgain in new[] { false, true })
+            {
+                if (saveAgain) project.Save(vsp);
+                Project loaded = Project.Load(vsp);
+                Assert.Equal(Path.Combine(sources, "clip1.mp4"), loaded.VideoList[0].FilePath);
+                Assert.Equal(project.VideoList[1].FilePath, loaded.VideoList[1].FilePath);
+                Assert.Equal(Path.Combine(sources, "red.png"), loaded.Images.Single().FilePath);
+                Assert.Equal(Path.Combine(sources, "blue.png"), loaded.CoverSettings.ImagePath);
+            }
         }
 
         [Fact]
