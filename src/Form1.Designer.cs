@@ -3,14 +3,11 @@ using System.Linq;
 using System.Drawing;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Drawing;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using System.Linq; // 确保引用这个
 using VideoSubtitleSynth.Models;
 using VideoSubtitleSynth.Utils;
 using VideoSubtitleSynth.Forms;

@@ -13,8 +13,6 @@ using System.Drawing;
 using VideoSubtitleSynth.Models;
 using VideoSubtitleSynth.Utils;
 using VideoSubtitleSynth.Forms;
-using System.Security.Cryptography;
-using System.Collections.Concurrent;
 using System.Reflection;
 using System.Globalization;
 using System.Drawing.Text;

@@ -1,10 +1,4 @@
-using NAudio.Wave;
-using System.Collections.Concurrent;
-using System.Security.Cryptography;
-using LibVLCSharp.Shared;
 using VideoSubtitleSynth.Models;
-using System.Drawing.Drawing2D;
-using System.Text.Json;
 
 namespace VideoSubtitleSynth.Forms
 {

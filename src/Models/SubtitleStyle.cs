@@ -1,14 +1,3 @@
-using NAudio.Wave;
-
-using System.Collections.Concurrent;
-
-
-
-using System.Security.Cryptography;
-
-
-
-
 namespace VideoSubtitleSynth.Models
 {
     /// <summary>
