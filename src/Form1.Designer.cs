@@ -15,11 +15,10 @@ using LibVLCSharp.Shared; // 引用 VLC 库
 using System.Globalization;
 
 namespace VideoSubtitleSynth
-{    /// <summary>
-     /// SrtItem 类 - 已移动至 Models\SrtItem.cs
-     /// VideoItem 类 - 已移动至 Models\VideoItem.cs
-     /// ====== 主窗口 ======
-     /// </summary>
+{
+    /// <summary>
+    /// 主窗口
+    /// </summary>
     public partial class Form1
     {
         private System.ComponentModel.IContainer? components = null;
@@ -858,7 +857,7 @@ namespace VideoSubtitleSynth
             _isProgrammaticSelection = false;
         }
 
-        // 添加防抖处理程序
+        // 防抖处理程序
         private void HandleSelectionDebounce(object? sender, EventArgs e)
         {
             // 空值检查
@@ -901,7 +900,7 @@ namespace VideoSubtitleSynth
             }
         }
 
-        // 修改 SelectedIndexChanged 事件调用防抖方法
+        // SelectedIndexChanged 事件调用防抖方法
         private void LvSubtitles_SelectedIndexChanged(object? sender, EventArgs e)
         {
             // 右键菜单操作时忽略选择变化,避免播放影响菜单显示
@@ -972,7 +971,7 @@ namespace VideoSubtitleSynth
                 {
                     int newIdx = Math.Min(index, _videoList.Count - 1);
                     lvVideos.Items[newIdx].Selected = true;
-                    // 主要：加载下一个视频
+                    // 加载下一个视频
                     LvVideos_SelectedIndexChanged(this, EventArgs.Empty);
                 }
                 else
@@ -1176,7 +1175,7 @@ namespace VideoSubtitleSynth
             FocusListViewItem(lvImages, 0);
         }
 
-        // 核心逻辑
+        // 添加媒体文件
         private void LoadMedia(string path)
         {
             if (_mediaPlayer == null) return;
@@ -1656,7 +1655,7 @@ namespace VideoSubtitleSynth
 
         private bool SaveProject(string filePath, bool includeSourceFiles = false)
         {
-            // 为了兼容旧代码保留这个方法，但在内部调用异步方法
+            // 同步等待异步保存方法
             return SaveProjectAsync(filePath, includeSourceFiles).GetAwaiter().GetResult();
         }
 

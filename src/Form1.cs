@@ -45,7 +45,7 @@ namespace VideoSubtitleSynth
         // 预览控制（用于双击字幕快速预览）
         private CancellationTokenSource? _previewCts;
 
-        // 标记是否正在编辑时间单元格
+        // 标记字幕列表正在由程序刷新
         private bool _isProgrammaticSelection = false;
 
         // 时长缓存
@@ -81,7 +81,8 @@ namespace VideoSubtitleSynth
         // 辅助功能：通知防抖
         private DateTime _lastScreenReaderNotification = DateTime.MinValue;
 
-        private readonly PrivateFontCollection _privateFonts = new PrivateFontCollection();        // 跟踪所有子进程
+        private readonly PrivateFontCollection _privateFonts = new PrivateFontCollection();
+        // 跟踪所有子进程
         private readonly List<Process> _childProcesses = new List<Process>();
 
         // 工程相关
@@ -937,7 +938,7 @@ namespace VideoSubtitleSynth
                     // 组装视频滤镜链：缩放 -> 特效(亮度/对比度/饱和) -> 转场 -> 马赛克 -> 字幕
                     string safeList = GetSafePath(tmpVideoList);
 
-                    // 改为 concat filter 方式 (-f concat -i)
+                    // 使用 concat 方式 (-f concat -i)
                     string filterChain = "";
 
                     if (settings.Orientation != "Original")

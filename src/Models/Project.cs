@@ -26,10 +26,10 @@ namespace VideoSubtitleSynth.Models
         public AppSettings Settings { get; set; } = new AppSettings();
         public int AdjustStepMs { get; set; } = 100;
 
-        // 新增：文件路径映射，用于保存相对路径
+        // 文件路径映射，用于保存相对路径
         public Dictionary<string, string> FilePathMap { get; set; } = new Dictionary<string, string>();
 
-        // 新增：SRT文件路径映射，用于保存相对路径
+        // SRT文件路径映射，用于保存相对路径
         public Dictionary<string, string> SrtFilePathMap { get; set; } = new Dictionary<string, string>();
 
         public CoverSettings CoverSettings { get; set; } = new CoverSettings();

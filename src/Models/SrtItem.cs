@@ -13,7 +13,7 @@ namespace VideoSubtitleSynth.Models
         public TimeSpan EndTime { get; set; }
         public string Text { get; set; } = string.Empty;
 
-        // ⭐ 新增：局部样式覆盖（null 表示继承全局）
+        // 局部样式覆盖（null 表示继承全局）
         public bool? IsBoldOverride { get; set; }     // null=继承全局
         public string? ColorHexOverride { get; set; }  // null=继承全局, 格式如 "#FFFFFF"
 
