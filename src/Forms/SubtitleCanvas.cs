@@ -1,5 +1,0 @@
-using VideoSubtitleSynth.Models;
-
-namespace VideoSubtitleSynth.Forms
-{
-}
