@@ -1474,7 +1474,7 @@ namespace VideoSubtitleSynth
             {
                 try
                 {
-                    KillProcessAndChildren(_previewProcess.Id);
+                    KillProcess(_previewProcess.Id);
                 }
                 catch { }
 

@@ -1018,7 +1018,7 @@ namespace VideoSubtitleSynth
             }
         }
 
-        private static void KillProcessAndChildren(int pid)
+        private static void KillProcess(int pid)
         {
             // Only the given process is killed; descendants are not walked. The wait is limited to
             // 1 s so closing cannot hang.
