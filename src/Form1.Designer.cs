@@ -1165,7 +1165,7 @@ namespace VideoSubtitleSynth
         {
             var lvi = new ListViewItem(new string[] {
             index.ToString(),
-            System.IO.Path.GetFileName(item.FilePath),
+            Path.GetFileName(item.FilePath),
             item.StartTime.ToString(@"hh\:mm\:ss\.fff"),
             item.EndTime.ToString(@"hh\:mm\:ss\.fff"),
             (item.EndTime - item.StartTime).ToString(@"hh\:mm\:ss\.fff")
@@ -1864,7 +1864,7 @@ namespace VideoSubtitleSynth
             {
                 try
                 {
-                    var lines = File.ReadAllLines(recentPath, System.Text.Encoding.UTF8);
+                    var lines = File.ReadAllLines(recentPath, Encoding.UTF8);
                     _recentProjects = lines.Where(File.Exists).Take(MaxRecentProjects).ToList();
                 }
                 catch { }
@@ -1879,7 +1879,7 @@ namespace VideoSubtitleSynth
             string recentPath = GetRecentProjectsPath();
             try
             {
-                File.WriteAllLines(recentPath, _recentProjects, System.Text.Encoding.UTF8);
+                File.WriteAllLines(recentPath, _recentProjects, Encoding.UTF8);
             }
             catch { }
         }
@@ -1998,7 +1998,7 @@ namespace VideoSubtitleSynth
                 try
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(firstRunFlagPath)!);
-                    File.WriteAllText(firstRunFlagPath, DateTime.Now.ToString(), System.Text.Encoding.UTF8);
+                    File.WriteAllText(firstRunFlagPath, DateTime.Now.ToString(), Encoding.UTF8);
                 }
                 catch { }
             }

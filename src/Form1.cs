@@ -821,7 +821,7 @@ namespace VideoSubtitleSynth
                 // ---------------------------------------------------------
                 if (isAudioFile)
                 {
-                    string? safeAudioForPreview = GetSafePath(_videoList[0].FilePath);
+                    string safeAudioForPreview = GetSafePath(_videoList[0].FilePath);
                     string inputArgsPlay, complexFilter;
 
                     if (!string.IsNullOrEmpty(tmpImageList))
@@ -900,7 +900,7 @@ namespace VideoSubtitleSynth
                     string batchContent = "@echo off\r\nchcp 65001\r\n" + (ffArgsStr + " | " + ffplayArgsStr).Replace("%", "%%");
 
                     // 为了稳健，尤其是 GBK 编码系统下处理路径中的特殊字符，使用 chcp 65001 覆盖控制台编码
-                    File.WriteAllText(tmpBatchFile, batchContent, System.Text.Encoding.UTF8);
+                    File.WriteAllText(tmpBatchFile, batchContent, Encoding.UTF8);
 
                     UpdateStatus("正在启动预览窗口...");
                     _previewProcess = new Process();
@@ -1129,9 +1129,7 @@ namespace VideoSubtitleSynth
 
             if (this.InvokeRequired)
             {
-                // The Func return is not used. Invoke only makes the assignment run on the UI
-                // thread.
-                this.Invoke(new Func<int>(() => progressBar.Value = val));
+                this.Invoke(new Action(() => progressBar.Value = val));
                 return;
             }
             progressBar.Value = val;

@@ -4,6 +4,7 @@ using System.IO;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
+using VideoSubtitleSynth.Utils;
 
 namespace VideoSubtitleSynth.Models
 {
@@ -168,7 +169,7 @@ namespace VideoSubtitleSynth.Models
                 // Videos whose file is missing get no entry.
                 if (File.Exists(video.FilePath) && !FilePathMap.ContainsKey(video.FilePath)) // 检查是否已经存在映射
                 {
-                    string relativePath = VideoSubtitleSynth.Utils.PathHelper.MakeRelativePath(projectDir, video.FilePath);
+                    string relativePath = PathHelper.MakeRelativePath(projectDir, video.FilePath);
                     FilePathMap[video.FilePath] = relativePath; // 使用绝对路径作为键
                 }
             }
@@ -181,7 +182,7 @@ namespace VideoSubtitleSynth.Models
 
                 if (File.Exists(srtPath) && !FilePathMap.ContainsKey(srtPath))
                 {
-                    string relativePath = VideoSubtitleSynth.Utils.PathHelper.MakeRelativePath(projectDir, srtPath);
+                    string relativePath = PathHelper.MakeRelativePath(projectDir, srtPath);
                     FilePathMap[srtPath] = relativePath; // 使用绝对路径作为键
                 }
             }
@@ -191,7 +192,7 @@ namespace VideoSubtitleSynth.Models
             {
                 // Unlike videos and subtitles, images are mapped without checking that the file
                 // exists, and a later entry overwrites an earlier one.
-                string relativePath = VideoSubtitleSynth.Utils.PathHelper.MakeRelativePath(projectDir, image.FilePath);
+                string relativePath = PathHelper.MakeRelativePath(projectDir, image.FilePath);
                 FilePathMap[image.FilePath] = relativePath; // 使用绝对路径作为键
             }
 
@@ -199,7 +200,7 @@ namespace VideoSubtitleSynth.Models
             if (this.CoverSettings != null && !string.IsNullOrEmpty(this.CoverSettings.ImagePath) &&
                 File.Exists(this.CoverSettings.ImagePath) && !FilePathMap.ContainsKey(this.CoverSettings.ImagePath))
             {
-                string relativePath = VideoSubtitleSynth.Utils.PathHelper.MakeRelativePath(projectDir, this.CoverSettings.ImagePath);
+                string relativePath = PathHelper.MakeRelativePath(projectDir, this.CoverSettings.ImagePath);
                 FilePathMap[this.CoverSettings.ImagePath] = relativePath;
             }
         }
@@ -317,7 +318,7 @@ namespace VideoSubtitleSynth.Models
                 }
 
                 // 计算相对于项目文件的路径
-                string relativePath = VideoSubtitleSynth.Utils.PathHelper.MakeRelativePath(projectDir, destPath);
+                string relativePath = PathHelper.MakeRelativePath(projectDir, destPath);
                 newFilePathMap[sourcePath] = relativePath;
 
                 // 更新实际的文件路径
